@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         CheckUpdateButton.IsEnabled = false;
         try
         {
-            await UpdateManager.CheckAsync(this, manual: true);
+            await UpdateManager.CheckAsync(this, interactive: true);
         }
         finally
         {
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             // needs repair.
             if (!_tunnel.CanEditRouting)
             {
-                await _tunnel.DisconnectAsync(restoreAutostart: false);
+                await _tunnel.DisconnectAsync();
             }
             if (!_tunnel.CanEditRouting)
             {
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         {
             if (_tunnel.Status.Connected)
             {
-                await _tunnel.DisconnectAsync(restoreAutostart: false);
+                await _tunnel.DisconnectAsync();
                 return;
             }
             if (_routingLoadError is not null) throw new InvalidOperationException(_routingLoadError);
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             var routing = _routingSettings.Snapshot();
             // Validation runs before any network call, so invalid rules fail without fetching a
             // config.
-            routing.Validate(selective: routing.Selective);
+            routing.Validate(requireApplications: routing.Selective);
             // A missing profile is treated the same as an expired subscription.
             if (_profile is null || !SubscriptionIsActive(_profile))
             {
