@@ -389,7 +389,7 @@ netsh.exe interface delete interface name='QuareVex Xray' | Out-Null
         return FindAwgExecutable() ?? throw new InvalidOperationException("AmneziaWG установлен, но его сетевой компонент не найден. Перезапустите QuareVex.");
     }
 
-    private static async Task RunElevatedAsync(string file, string arguments, bool allowNonZero = false)
+    internal static async Task RunElevatedAsync(string file, string arguments, bool allowNonZero = false)
     {
         var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить сетевой компонент");
         await process.WaitForExitAsync();
@@ -434,7 +434,7 @@ netsh.exe interface delete interface name='QuareVex Xray' | Out-Null
         throw new InvalidOperationException("Не найден основной сетевой адаптер Windows");
     }
 
-    private static bool IsOwnedExecutable(int pid, string executable)
+    internal static bool IsOwnedExecutable(int pid, string executable)
     {
         // 0x1000 is PROCESS_QUERY_LIMITED_INFORMATION. It is enough to read the image path, even
         // of an elevated process.
