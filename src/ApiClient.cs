@@ -18,7 +18,12 @@ public sealed class ApiClient
     /// for every parse.
     /// </summary>
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
-    private readonly HttpClient _http = new() { BaseAddress = BaseUri, Timeout = TimeSpan.FromSeconds(20) };
+    private readonly HttpClient _http;
+
+    /// <summary>
+    /// The service address unless another is given, such as a server on this machine.
+    /// </summary>
+    public ApiClient(Uri? baseUri = null) => _http = new() { BaseAddress = baseUri ?? BaseUri, Timeout = TimeSpan.FromSeconds(20) };
 
     public async Task<Session> LoginAsync(string login, string password, string deviceId, CancellationToken ct = default)
     {
