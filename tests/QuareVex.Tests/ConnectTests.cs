@@ -19,6 +19,23 @@ public class ConnectTests
     }
 
     [Fact]
+    public async Task LeftoverStateAsksForRecoveryAndRestoreClearsIt()
+    {
+        var state = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuareVex", "tunnel")).FullName;
+        File.WriteAllText(Path.Combine(state, "sing-box.json"), "{}");
+        File.WriteAllText(Path.Combine(state, "protected-openvpn.json"), """{"DriverHash":"absent","AdapterIds":[]}""");
+
+        var tunnel = new TunnelManager();
+        Assert.True(tunnel.Status.NeedsRecovery);
+        Assert.False(tunnel.CanEditRouting);
+
+        await tunnel.RestoreNetworkAsync();
+
+        Assert.Empty(Directory.EnumerateFiles(state));
+        Assert.True(tunnel.CanEditRouting);
+    }
+
+    [Fact]
     public void RouterMissingFromBuildIsRefused()
     {
         var error = Assert.Throws<InvalidOperationException>(() => new RoutingManager(Directory.CreateTempSubdirectory().FullName).EnsureAvailable());
