@@ -44,9 +44,9 @@ public sealed class ApiClient
         return new Profile(
             root.GetProperty("login").GetString() ?? "",
             StringOrNull(root, "active_until"),
-            root.TryGetProperty("subscription_active", out var active) && active.GetBoolean(),
+            root.TryGetProperty("subscription_active", out var active) && active.ValueKind == JsonValueKind.True,
             Int(root, "keys_count"),
-            root.TryGetProperty("is_sponsor", out var sponsor) && sponsor.GetBoolean(),
+            root.TryGetProperty("is_sponsor", out var sponsor) && sponsor.ValueKind == JsonValueKind.True,
             Int(root, "device_count"),
             Math.Max(1, Int(root, "device_limit")),
             StringOrNull(root, "email") ?? "",
@@ -135,8 +135,8 @@ public sealed class ApiClient
     }
 
     /// <summary>
-    /// detail is either a plain string or an array of objects with msg; array messages are joined,
-    /// e.g. ["a","b"] gives "a; b".
+    /// detail is either a plain string or an array of strings or of objects with msg; array messages
+    /// are joined, e.g. ["a","b"] gives "a; b".
     /// </summary>
     private static string ReadDetail(JsonElement detail)
     {
@@ -145,9 +145,11 @@ public sealed class ApiClient
         if (detail.ValueKind == JsonValueKind.Array)
         {
             var messages = detail.EnumerateArray()
-                .Select(item => item.TryGetProperty("msg", out var message) && message.ValueKind == JsonValueKind.String
-                    ? message.GetString()
-                    : null)
+                .Select(item => item.ValueKind == JsonValueKind.String
+                    ? item.GetString()
+                    : item.ValueKind == JsonValueKind.Object && item.TryGetProperty("msg", out var message) && message.ValueKind == JsonValueKind.String
+                        ? message.GetString()
+                        : null)
                 .Where(message => !string.IsNullOrWhiteSpace(message));
             var combined = string.Join("; ", messages);
             if (!string.IsNullOrWhiteSpace(combined))

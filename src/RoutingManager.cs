@@ -52,7 +52,7 @@ public sealed class RoutingManager
             .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork)?.ToString();
         var config = RoutingConfigBuilder.Build(settings, vpnInterface, upstreamInterface, vpnIpv6, bypassAddresses, directDns, directPort, vpnPort, vpnSourceIpv4: vpnSourceIpv4);
         await File.WriteAllTextAsync(_configPath, config);
-        var process = Process.Start(new ProcessStartInfo(_executable, $"run -c \"{_configPath}\"") { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить маршрутизатор правил VPN");
+        using var process = Process.Start(new ProcessStartInfo(_executable, $"run -c \"{_configPath}\"") { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить маршрутизатор правил VPN");
         // The PID is saved right after launch so disconnect can stop the router even if the wait
         // below fails.
         await File.WriteAllTextAsync(_pidPath, process.Id.ToString());

@@ -150,9 +150,9 @@ public bool CanEditRouting => !Status.Connected && !Status.Busy && !Status.Needs
 
     public static void ValidateWintunVersion(Version? version)
     {
-        // A null version compares as false with the lifted operator, so this throws only for a
-        // known version below 0.14.
-        if (version < new Version(0, 14))
+        // Version's operator ranks null below any version, so a missing driver is excluded first;
+        // this throws only for a known version below 0.14.
+        if (version is not null && version < new Version(0, 14))
             throw new InvalidOperationException("Запуск QuareVex заблокирован: установлен старый общий драйвер Wintun " + version + ". Его замена может удалить адаптер рабочего OpenVPN даже после отключения VPN. Требуется отдельная проверка совместимости; переустанавливать OpenVPN не нужно.");
     }
 
@@ -327,7 +327,7 @@ netsh.exe interface delete interface name='QuareVex Xray' | Out-Null
         foreach (var file in new[] { readyPath, errorPath, stopPath, pidPath }) SafeDelete(file);
         await File.WriteAllTextAsync(configPath, configuration);
         var arguments = $"-config \"{configPath}\" -device-id \"{InstallIdentity.Get()}\" -ready \"{readyPath}\" -error \"{errorPath}\" -stop \"{stopPath}\"" + (selective ? " -selective" : "");
-        var process = Process.Start(new ProcessStartInfo(executable, arguments) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить компонент белых списков");
+        using var process = Process.Start(new ProcessStartInfo(executable, arguments) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить компонент белых списков");
         // The PID is saved right after launch so disconnect can find the process even if the wait
         // below fails.
         await File.WriteAllTextAsync(pidPath, process.Id.ToString());
@@ -391,7 +391,7 @@ netsh.exe interface delete interface name='QuareVex Xray' | Out-Null
 
     internal static async Task RunElevatedAsync(string file, string arguments, bool allowNonZero = false)
     {
-        var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить сетевой компонент");
+        using var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden }) ?? throw new InvalidOperationException("Не удалось запустить сетевой компонент");
         await process.WaitForExitAsync();
         if (!allowNonZero && process.ExitCode != 0) throw new InvalidOperationException($"Сетевой компонент завершился с кодом {process.ExitCode}");
     }

@@ -45,4 +45,12 @@ public class SafetyTests
 
         Assert.Throws<InvalidOperationException>(() => WintunCompatibility.EnsureAvailable(runtime, new Version(0, 14)));
     }
+
+    [Fact]
+    public void OnlyAKnownOldWintunDriverBlocksLaunch()
+    {
+        Assert.Throws<InvalidOperationException>(() => TunnelManager.ValidateWintunVersion(new Version(0, 8)));
+        TunnelManager.ValidateWintunVersion(new Version(0, 14));
+        TunnelManager.ValidateWintunVersion(null);
+    }
 }
