@@ -178,7 +178,7 @@ public bool CanEditRouting => !Status.Connected && !Status.Busy && !Status.Needs
                 Status = new TunnelStatus(false, null, "Нужно завершить предыдущее подключение. Нажмите «Восстановить сеть QuareVex».", false, true);
                 return;
             }
-            VpnProtocol? active = ProcessFromPidFile("pwdtt.pid") ? VpnProtocol.Whitelist : null;
+            VpnProtocol? active = IsPidFileProcessRunning("pwdtt.pid") ? VpnProtocol.Whitelist : null;
             if (active is not null) Status = new TunnelStatus(true, active, Title(active.Value) + " подключён");
             else if (HasAwgService() || HasQuareVexAwgAdapter()) Status = new TunnelStatus(true, VpnProtocol.AmneziaWg, "AmneziaWG подключён");
         }
@@ -192,14 +192,14 @@ public bool CanEditRouting => !Status.Connected && !Status.Busy && !Status.Needs
         if (!Status.Connected || Status.Busy) return;
         bool alive = Status.Protocol == VpnProtocol.AmneziaWg
             ? HasAwgService() && NetworkInterface.GetAllNetworkInterfaces().Any(a => a.Name == TunnelName && a.OperationalStatus == OperationalStatus.Up)
-            : ProcessFromPidFile("pwdtt.pid");
+            : IsPidFileProcessRunning("pwdtt.pid");
         // The link counts as lost if the tunnel died, or if routing was enabled but no longer
         // verifies.
         if (!alive || (_routerEnabled && !_routing.IsVerified))
             Set(new TunnelStatus(false, Status.Protocol, "Подключение прервано. Нажмите «Восстановить сеть QuareVex».", false, true));
     }
 
-    private bool ProcessFromPidFile(string name)
+    private bool IsPidFileProcessRunning(string name)
     {
         var path = Path.Combine(_stateDirectory, name);
         if (!File.Exists(path) || !int.TryParse(File.ReadAllText(path), out int pid)) return false;
