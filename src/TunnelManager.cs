@@ -412,7 +412,7 @@ netsh.exe interface delete interface name='QuareVex Xray' | Out-Null
         SafeDelete(path);
     }
 
-    private static (string Name, string LocalAddress, int InterfaceIndex, string DnsServer) GetUpstreamNetwork()
+    private static (string Name, string Gateway, int InterfaceIndex, string DnsServer) GetUpstreamNetwork()
     {
         // GetBestInterface expects the IPv4 address in network byte order. On little-endian
         // Windows, BitConverter reads the bytes 1,1,1,1 straight into that order. A nonzero return
