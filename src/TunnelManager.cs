@@ -233,7 +233,7 @@ public bool CanEditRouting => !Status.Connected && !Status.Busy && !Status.Needs
         // Uninstall runs only when the service is registered. A nonzero exit is tolerated because
         // removal is verified afterwards.
         if (executable is not null && HasAwgService())
-            await RunElevatedAsync(executable, "/uninstalltunnelservice QuareVex", allowNonZero: true);
+            await RunElevatedAsync(executable, $"/uninstalltunnelservice {TunnelName}", allowNonZero: true);
         await WaitForAwgRemovalAsync(TimeSpan.FromSeconds(8));
         // If the service outlives the uninstall, it is force-stopped and deleted through the
         // service control manager.
