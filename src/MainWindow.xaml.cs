@@ -199,8 +199,8 @@ public partial class MainWindow : Window
             {
                 throw new InvalidOperationException("Подписка закончилась. Продлите её в профиле.");
             }
-            var configuration = await _api.GetVpnConfigAsync(_token, VpnProtocol.Whitelist);
-            await _tunnel.ConnectAsync(VpnProtocol.Whitelist, configuration, routing);
+            var configuration = await _api.GetVpnConfigAsync(_token, Protocol);
+            await _tunnel.ConnectAsync(Protocol, configuration, routing);
         }
         catch (Exception error)
         {
